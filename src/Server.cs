@@ -6,7 +6,6 @@ using System.Text;
 using LiteDB;
 using dorlenex.Controllers;
 using dorlenex.Models;
-using dorlenex.Utils;
 using dorlenex.Services;
 
 namespace dorlenex
