@@ -867,6 +867,11 @@ namespace dorlenex
                 Console.WriteLine("Custom frontend server specified: " + customFrontendURL);
                 Services.LogService.Write("Custom frontend server was specified.");
             }
+            if (!string.IsNullOrEmpty(serverConfig["BackendURL"]))
+            {
+                Server.backendURL = serverConfig["BackendURL"];
+                Services.LogService.Write("Custom backend server was specified.");
+            }
 
             // The mutex is released automatically when the process exits.
 
