@@ -194,6 +194,7 @@ namespace dorlenex
                         context.Response.AddHeader("Pragma", "no-cache");
                         context.Response.AddHeader("Expires", "0");
                         context.Response.OutputStream.Write(fileBytes, 0, fileBytes.Length);
+                        context.Response.OutputStream.Close();
                     }
                     catch (Exception ex)
                     {
