@@ -2,12 +2,11 @@
 # Starts the program on Linux with its stand-ins: builds the solution, puts the stand-in frontend
 # pages into the build output when no frontend build is there, starts the backend stand-in and
 # points config.ini's [Server] BackendURL at it, then runs the program with mono (under xvfb-run
-# when there is no display). Data lives in ${XDG_CONFIG_HOME:-~/.config}/dorlenex.
+# and openbox when there is no display). Data lives in ${XDG_CONFIG_HOME:-~/.config}/dorlenex.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 BACKEND_PORT="${BACKEND_PORT:-5080}"
 OUT=src/bin/Debug/net48
-export MONO_IOMAP=all
 
 dotnet build dorlenex.sln -v q -nologo -clp:ErrorsOnly
 if [ ! -f "$OUT/frontend/dorlenex/dist/index.html" ]; then
@@ -34,5 +33,5 @@ fi
 if [ -n "${DISPLAY:-}" ]; then
   mono "$OUT/dorlenex.exe"
 else
-  xvfb-run -a -s "-screen 0 1280x1024x24" mono "$OUT/dorlenex.exe"
+  xvfb-run -a -s "-screen 0 1280x1024x24" sh -c "openbox & exec mono $OUT/dorlenex.exe"
 fi

@@ -31,7 +31,7 @@ namespace dorlenex.Tests
         public static string Backend { get; private set; }
         private static readonly Lazy<int> _port = new Lazy<int>(Start);
         public static int Port => _port.Value;
-        public static Main MainForm => Program.MainForm;
+        public static Main MainForm => Port > 0 ? Program.MainForm : null;
 
         private static int Start()
         {
@@ -59,8 +59,8 @@ namespace dorlenex.Tests
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
             ui.Start();
-            WaitFor(() => MainForm != null && MainForm.IsHandleCreated, 30000);
-            string webAppPath = (string)Field(MainForm, "WebAppPath");
+            WaitFor(() => Program.MainForm != null && Program.MainForm.IsHandleCreated, 30000);
+            string webAppPath = (string)Field(Program.MainForm, "WebAppPath");
             return new Uri(webAppPath).Port;
         }
 
