@@ -1,7 +1,7 @@
 // STAND-IN for the program's remote backend (Server.backendURL): the dashboard sign-in, the chat
 // services' status and messages, a Twitch EventSub-style WebSocket and chat summaries, all kept in
 // memory. It runs on .NET (not Mono, whose HttpListener has no server-side WebSocket):
-//     dotnet run --project stubs/backend -- PORT
+//     dotnet run --project stubs/backend -- PORT [PID to exit with]
 // and the program is pointed at it by config.ini: [Server] BackendURL=http://localhost:PORT
 // Stand-in only, under /stub: POST /stub/chat {service, username, text} gives it a chat message,
 // POST /stub/reconnect asks every Twitch session to reconnect, POST /stub/connect
@@ -18,6 +18,12 @@ const string BroadcasterId = "100001";
 const string BroadcasterLogin = "stub_streamer";
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
+if (args.Length > 1) // a second argument names a process whose end ends this one (the tests')
+    _ = Task.Run(async () =>
+    {
+        while (System.Diagnostics.Process.GetProcesses().Any(p => p.Id == int.Parse(args[1]))) await Task.Delay(1000);
+        Environment.Exit(0);
+    });
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls($"http://localhost:{port}");

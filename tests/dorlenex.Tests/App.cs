@@ -44,9 +44,8 @@ namespace dorlenex.Tests
             int backendPort = FreePort();
             while (new[] { "400", "401", "403", "404", "413", "429", "502" }.Any(backendPort.ToString().Contains)) backendPort = FreePort();
             Backend = "http://localhost:" + backendPort;
-            var backend = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(RepoRoot, "stubs", "backend", "bin", "Debug", "net10.0", "backend.dll")}\" {backendPort}")
+            Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(RepoRoot, "stubs", "backend", "bin", "Debug", "net10.0", "backend.dll")}\" {backendPort} {Process.GetCurrentProcess().Id}")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { backend.Kill(); } catch { } };
             WaitFor(() => { try { return Http.GetAsync(Backend + "/dashboard/").Result.IsSuccessStatusCode; } catch { return false; } }, 30000);
 
             AccessToken = Program.GenerateToken();
