@@ -103,15 +103,14 @@ namespace NetSparkleUpdater
                 if (!doInitialCheck) Thread.Sleep(checkFrequency);
                 while (true)
                 {
-                    if (CheckForUpdate()) return;
+                    CheckForUpdate();
                     Thread.Sleep(checkFrequency);
                 }
             }) { IsBackground = true, Name = "SparkleUpdater" };
             thread.Start();
         }
 
-        // Returns true once an update was found and handed to the user.
-        private bool CheckForUpdate()
+        private void CheckForUpdate()
         {
             XElement enclosure;
             Version newest;
@@ -126,23 +125,22 @@ namespace NetSparkleUpdater
             catch (Exception ex)
             {
                 Console.WriteLine("Update check failed: " + ex.Message);
-                return false;
+                return;
             }
 
             Version running = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
             if (enclosure == null || newest <= running)
             {
                 Console.WriteLine("No update available.");
-                return false;
+                return;
             }
 
             Console.WriteLine("Update available: " + newest);
-            if (UIFactory == null) return true;
+            if (UIFactory == null) return;
 
             IDownloadProgress window = null;
             _ui.Send(_ => { window = UIFactory.CreateProgressWindow("Downloading update", "Install"); window.Show(); }, null);
             Download((string)enclosure.Attribute("url"), (string)enclosure.Attribute(SparkleNs + "edSignature"), window);
-            return true;
         }
 
         private void Download(string url, string signature, IDownloadProgress window)
