@@ -122,10 +122,11 @@ namespace dorlenex.Tests
             });
             Assert.Contains(View(widget, "webView").CoreWebView2.ExecutedScripts, s => s.Contains("background:transparent"));
 
-            App.Ui(() => typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(widget, new object[] { EventArgs.Empty }));
+            Action activate = () => App.Ui(() => typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(widget, new object[] { EventArgs.Empty }));
+            activate();
             Assert.True(App.Ui(() => (bool)App.Field(widget, "_clickThrough")), "activation right after turning it on is ignored");
             Thread.Sleep(600);
-            App.Ui(() => typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(widget, new object[] { EventArgs.Empty }));
+            activate();
             App.Ui(() =>
             {
                 Assert.False((bool)App.Field(widget, "_clickThrough"));
