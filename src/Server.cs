@@ -123,7 +123,9 @@ namespace dorlenex
             }
             catch (HttpListenerException)
             {
-                // Listener stopped
+                // Listener stopped, or the client went away while its response was written
+                if (context != null)
+                    try { context.Response.Abort(); } catch { }
             }
             catch
             {
@@ -610,10 +612,12 @@ namespace dorlenex
             catch (HttpListenerException)
             {
                 // The client may disconnect before the response is sent.
+                try { context.Response.Abort(); } catch { }
             }
             catch (IOException)
             {
                 // The underlying network stream may be unavailable during shutdown.
+                try { context.Response.Abort(); } catch { }
             }
         }
 

@@ -105,8 +105,8 @@ namespace dorlenex
         }
 
         /// <summary>
-        /// Async void: once an await yields, the form is already shown, and any exception ends up
-        /// only in the console log, leaving an empty view.
+        /// Async void: once an await yields, the form is already shown; any exception is written to
+        /// the console and shown to the user in a message box, and the view stays empty.
         /// </summary>
         private async void Widget_Load(object sender, EventArgs e)
         {
@@ -150,6 +150,7 @@ namespace dorlenex
             catch (Exception ex)
             {
                 Console.WriteLine("Error initializing WebView2: " + ex.Message + "\n\n" + ex.StackTrace);
+                MessageBox.Show(this, "Не удалось загрузить виджет: " + ex.Message, "dorlenex", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -256,10 +257,10 @@ namespace dorlenex
 
         private void CoreWebView2_NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
-            // Exact string comparison: only the stored address loads in place; every other URI,
-            // including the page's own redirects and links, is cancelled and handed to
-            // ShowExternalWarning.
-            if (e.Uri != url)
+            // Compared as URIs, since the browser reports the stored address in its normalized
+            // form: only that address loads in place; every other URI, including the page's own
+            // redirects and links, is cancelled and handed to ShowExternalWarning.
+            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri target) || target != new Uri(url))
             {
                 e.Cancel = true;
                 ShowExternalWarning(e.Uri);
@@ -346,6 +347,7 @@ namespace dorlenex
 
         private async void ReloadWidget(object sender, EventArgs e)
         {
+            if (webView == null || this.webViewDisposed || webView.CoreWebView2 == null) return;
             await webView.CoreWebView2.ExecuteScriptAsync("window.location.reload();");
         }
 
@@ -374,6 +376,7 @@ namespace dorlenex
             if (state.Opacity >= 0.5 && state.Opacity <= 1.0)
             {
                 this.Opacity = state.Opacity;
+                trackBarOpacityControl.Value = (int)Math.Round(state.Opacity * 100);
             }
 
             // _clickThrough starts false, so one toggle turns it on.

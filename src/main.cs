@@ -475,6 +475,8 @@ namespace dorlenex
 
                 // Recreate WebView2 control
                 appWebView = new Microsoft.Web.WebView2.WinForms.WebView2();
+                // Cleared at once, so a restore that comes again while this one awaits adds no second control
+                webViewDestroyed = false;
                 appWebView.Dock = DockStyle.Fill;
                 appWebView.BackColor = System.Drawing.Color.FromArgb(13, 13, 18);
                 appWebView.DefaultBackgroundColor = System.Drawing.Color.FromArgb(13, 13, 18);
@@ -520,7 +522,6 @@ namespace dorlenex
                 string urlToNavigate = string.IsNullOrEmpty(lastNavigatedUrl) ? WebAppPath : lastNavigatedUrl;
                 appWebView.CoreWebView2.Navigate(urlToNavigate);
 
-                webViewDestroyed = false;
                 Console.WriteLine("WebView2 restored and navigated to: " + urlToNavigate);
             }
             catch (Exception ex)

@@ -17,104 +17,112 @@ namespace dorlenex.Controllers
 
         public static async void GetAuthStatus(HttpListenerContext context, Database db) 
         {
-            var authtoken = db.instance.GetCollection<AppAuthTokenModel>(tableName, BsonAutoId.ObjectId);
-            var authtokenCount = authtoken.Count();
-
-            if (authtokenCount == 0) {
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = false,
-                    })
-                );
-                return;
-            }
-
-            if (authtokenCount > 1) {
-                authtoken.DeleteAll();
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = false,
-                    })
-                );
-                return;
-            }
-
-            var token = authtoken.FindOne(Query.All());
-
-            if (token == null || token.Token == null) {
-                authtoken.DeleteAll();
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = false,
-                    })
-                );
-                return;
-            }
-
             try
             {
-                string respond = await BackendService.RequestAsync("/app", db, null);
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = true,
-                    })
-                );
-                
-                if (!_authLogWritten)
-                {
-                    LogService.Write("Auth done.");
-                    _authLogWritten = true;
-                }
-            }
-            catch (TimeoutException ex)
-            {
-                LogService.Write("Auth failed: Server connection timeout - " + ex.Message);
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = false,
-                        connectionError = true,
-                    })
-                );
-                return;
-            }
-            catch (HttpRequestException ex)
-            {
-                LogService.Write("Auth failed: HttpRequestException - " + ex.Message);
-                
-                if (ex.Message.Contains("status code"))
-                {
-                    LogService.Write("Status code error detected when authenticating - likely invalid token. Cleaning up.");
-                    authtoken.DeleteAll();
-                    
+                var authtoken = db.instance.GetCollection<AppAuthTokenModel>(tableName, BsonAutoId.ObjectId);
+                var authtokenCount = authtoken.Count();
+
+                if (authtokenCount == 0) {
                     Server.SendAPIResponse(context, 200,
                         JsonSerializer.Serialize(new{
                             authenticated = false,
                         })
                     );
+                    return;
                 }
-                else
+
+                if (authtokenCount > 1) {
+                    authtoken.DeleteAll();
+                    Server.SendAPIResponse(context, 200,
+                        JsonSerializer.Serialize(new{
+                            authenticated = false,
+                        })
+                    );
+                    return;
+                }
+
+                var token = authtoken.FindOne(Query.All());
+
+                if (token == null || token.Token == null) {
+                    authtoken.DeleteAll();
+                    Server.SendAPIResponse(context, 200,
+                        JsonSerializer.Serialize(new{
+                            authenticated = false,
+                        })
+                    );
+                    return;
+                }
+
+                try
                 {
-                    LogService.Write("Network error detected when authenticating - server not available");
+                    string respond = await BackendService.RequestAsync("/app", db, null);
+                    Server.SendAPIResponse(context, 200,
+                        JsonSerializer.Serialize(new{
+                            authenticated = true,
+                        })
+                    );
+                
+                    if (!_authLogWritten)
+                    {
+                        LogService.Write("Auth done.");
+                        _authLogWritten = true;
+                    }
+                }
+                catch (TimeoutException ex)
+                {
+                    LogService.Write("Auth failed: Server connection timeout - " + ex.Message);
                     Server.SendAPIResponse(context, 200,
                         JsonSerializer.Serialize(new{
                             authenticated = false,
                             connectionError = true,
                         })
                     );
+                    return;
                 }
+                catch (HttpRequestException ex)
+                {
+                    LogService.Write("Auth failed: HttpRequestException - " + ex.Message);
                 
-                return;
+                    if (ex.Message.Contains("status code"))
+                    {
+                        LogService.Write("Status code error detected when authenticating - likely invalid token. Cleaning up.");
+                        authtoken.DeleteAll();
+                    
+                        Server.SendAPIResponse(context, 200,
+                            JsonSerializer.Serialize(new{
+                                authenticated = false,
+                            })
+                        );
+                    }
+                    else
+                    {
+                        LogService.Write("Network error detected when authenticating - server not available");
+                        Server.SendAPIResponse(context, 200,
+                            JsonSerializer.Serialize(new{
+                                authenticated = false,
+                                connectionError = true,
+                            })
+                        );
+                    }
+                
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    LogService.Write("Auth failed: " + ex.GetType().Name + " - " + ex.Message);
+                    authtoken.DeleteAll();
+                    Server.SendAPIResponse(context, 200,
+                        JsonSerializer.Serialize(new{
+                            authenticated = false,
+                        })
+                    );
+                    return;
+                }
             }
             catch (Exception ex)
             {
-                LogService.Write("Auth failed: " + ex.GetType().Name + " - " + ex.Message);
-                authtoken.DeleteAll();
-                Server.SendAPIResponse(context, 200,
-                    JsonSerializer.Serialize(new{
-                        authenticated = false,
-                    })
-                );
-                return;
+                LogService.Write("Auth status error: " + ex.Message);
+                Server.SendAPIResponse(context, 500, JsonSerializer.Serialize(new { error = "Internal server error" }));
             }
         }
 

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Net;
 using System.Net.WebSockets;
 using System.Linq;
+using System.Threading;
 using LiteDB;
 using dorlenex.Models;
 using Microsoft.Extensions.Configuration;
@@ -19,6 +20,8 @@ namespace dorlenex.Controllers
         private const int MaxWidgets = 8; // Максимальное количество виджетов
         private static int _serverPort = 0;
         private static string _webWidgetToken = null;
+        // Одно создание за раз: иначе два запроса проходят проверку MaxWidgets до вставки
+        private static readonly SemaphoreSlim createLock = new SemaphoreSlim(1, 1);
 
         // Метод для инициализации статических параметров
         public static void Initialize(int serverPort, string webWidgetToken)
@@ -66,65 +69,81 @@ namespace dorlenex.Controllers
 
         public static async void Create(HttpListenerContext context, Database db)
         {
-            var chatWidgetCol = db.instance.GetCollection<ChatWidgetModel>(tableName, BsonAutoId.ObjectId);
-            var currentCount = chatWidgetCol.Count();
-            
-            if (currentCount >= MaxWidgets)
-            {
-                Server.SendAPIResponse(context, 400, JsonSerializer.Serialize(new
-                {
-                    error = $"Maximum number of chat widgets ({MaxWidgets}) reached"
-                }));
-                return;
-            }
-            
-            string randomId = Guid.NewGuid().ToString();
-
-            // Проверяем подключения к чатам
-            bool isTwitchConnected = false;
-            bool isVKVideoConnected = false;
-            bool isKickConnected = false;
-            bool isYouTubeConnected = false;
-
+            await createLock.WaitAsync();
             try
             {
-                isTwitchConnected = await Services.TwitchChatService.IsConnectedAsync(db);
-                isVKVideoConnected = await Services.VKLiveChatService.IsConnectedAsync(db);
-                isKickConnected = await Services.KickChatService.IsConnectedAsync(db);
-                isYouTubeConnected = await Services.YouTubeChatService.IsConnectedAsync(db);
+                var chatWidgetCol = db.instance.GetCollection<ChatWidgetModel>(tableName, BsonAutoId.ObjectId);
+                var currentCount = chatWidgetCol.Count();
+            
+                if (currentCount >= MaxWidgets)
+                {
+                    Server.SendAPIResponse(context, 400, JsonSerializer.Serialize(new
+                    {
+                        error = $"Maximum number of chat widgets ({MaxWidgets}) reached"
+                    }));
+                    return;
+                }
+            
+                string randomId = Guid.NewGuid().ToString();
+
+                // Проверяем подключения к чатам
+                bool isTwitchConnected = false;
+                bool isVKVideoConnected = false;
+                bool isKickConnected = false;
+                bool isYouTubeConnected = false;
+
+                try
+                {
+                    isTwitchConnected = await Services.TwitchChatService.IsConnectedAsync(db);
+                    isVKVideoConnected = await Services.VKLiveChatService.IsConnectedAsync(db);
+                    isKickConnected = await Services.KickChatService.IsConnectedAsync(db);
+                    isYouTubeConnected = await Services.YouTubeChatService.IsConnectedAsync(db);
+                }
+                catch (Exception ex)
+                {
+                    Services.LogService.Write($"Connections check error: {ex.Message}");
+                }
+
+                var newWidget = new ChatWidgetModel
+                {
+                    Id = randomId,
+                    Name = "Чат без имени",
+                    Twitch = isTwitchConnected,
+                    VkVideo = isVKVideoConnected,
+                    YouTube = isYouTubeConnected,
+                    Kick = isKickConnected,
+                    Skin = "default",
+                    ShowServices = true,
+                    ShowSystemMessages = true,
+                    ShowTime = false,
+                    ShowBadges = true,
+                    ThirdpartyEmotes = true,
+                    ShowThirdpartyEmotesVKVideo = true,
+                    HighlightsList = "",
+                    Blacklist = "",
+                    FontFamily = "Roboto",
+                    FontSize = 14,
+                    MessageGapSize = 4,
+                    CustomCSS = "/* Your custom CSS */\n",
+                    URL = GenerateWidgetURL(randomId)
+                };
+
+                chatWidgetCol.Insert(newWidget);
+
+                Server.SendAPIResponse(context, 200, "");
             }
             catch (Exception ex)
             {
-                Services.LogService.Write($"Connections check error: {ex.Message}");
+                Services.LogService.Write($"ChatWidget Create error: {ex.Message}");
+                Server.SendAPIResponse(context, 500, JsonSerializer.Serialize(new
+                {
+                    error = "Internal server error"
+                }));
             }
-
-            var newWidget = new ChatWidgetModel
+            finally
             {
-                Id = randomId,
-                Name = "Чат без имени",
-                Twitch = isTwitchConnected,
-                VkVideo = isVKVideoConnected,
-                YouTube = isYouTubeConnected,
-                Kick = isKickConnected,
-                Skin = "default",
-                ShowServices = true,
-                ShowSystemMessages = true,
-                ShowTime = false,
-                ShowBadges = true,
-                ThirdpartyEmotes = true,
-                ShowThirdpartyEmotesVKVideo = true,
-                HighlightsList = "",
-                Blacklist = "",
-                FontFamily = "Roboto",
-                FontSize = 14,
-                MessageGapSize = 4,
-                CustomCSS = "/* Your custom CSS */\n",
-                URL = GenerateWidgetURL(randomId)
-            };
-
-            chatWidgetCol.Insert(newWidget);
-
-            Server.SendAPIResponse(context, 200, "");
+                createLock.Release();
+            }
         }
 
         public static void Edit(HttpListenerContext context, Database db)

@@ -34,7 +34,7 @@ namespace dorlenex.Services
         string response = await BackendService.RequestAsync("/app/vkStatus", db);
         var doc = JsonSerializer.Deserialize<JsonElement>(response);
         return doc.GetProperty("connected").GetBoolean();
-      } catch (HttpRequestException http) {
+      } catch (Exception http) {
         LogService.Write($"VKLiveChat IsConnected error: {http.Message}");
         return false;
       }

@@ -20,7 +20,7 @@ namespace dorlenex.Services
 				JsonElement elm = JsonSerializer.Deserialize<JsonElement>(response);
 				return elm.GetProperty("connected").GetBoolean();
 			}
-			catch (HttpRequestException ex)
+			catch (Exception ex)
 			{
 				LogService.Write("YouTubeChat IsConnected error: " + ex.Message);
 				return false;
