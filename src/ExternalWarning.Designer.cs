@@ -55,7 +55,7 @@ namespace dorlenex
             this.buttonOpen.TabIndex = 2;
             this.buttonOpen.Text = "Открыть URL в браузере";
             this.buttonOpen.UseVisualStyleBackColor = true;
-            this.buttonOpen.Click += new System.EventHandler(this.button1_Click);
+            this.buttonOpen.Click += new System.EventHandler(this.buttonOpen_Click);
             // 
             // buttonOpenAndForget
             // 

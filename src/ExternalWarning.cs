@@ -33,8 +33,8 @@ namespace dorlenex
             AppAuth.OpenBrowser(pageURL);
         }
 
-        //buttonOpen Open external url and close the form
-        private void button1_Click(object sender, EventArgs e)
+        //Open external url and close the form
+        private void buttonOpen_Click(object sender, EventArgs e)
         {
             OpenPage();
             Close();

@@ -114,7 +114,7 @@ namespace dorlenex
             {
                 switchBorderItem.Click += SwitchBorder;
                 reloadWidgetItem.Click += ReloadWidget;
-                clickThroughItem.Click += toggleClickThrough;
+                clickThroughItem.Click += clickThroughItem_Click;
                 contextMenuStripWidget.Closed += (s, e2) => _menuClosedAt = DateTime.UtcNow;
                 trackBarOpacityControl.Visible = false;
                 // Таймер, который поддерживает trackBarOpacityControl видимым, пока
@@ -326,9 +326,9 @@ namespace dorlenex
                     return;
                 }
                 // Shown modally with this form as owner and disposed when it closes.
-                using (var myChildForm = new ExternalWarning(uri, this._db))
+                using (var warningForm = new ExternalWarning(uri, this._db))
                 {
-                    myChildForm.ShowDialog(this);
+                    warningForm.ShowDialog(this);
                 }
             }));
         }
@@ -403,7 +403,7 @@ namespace dorlenex
         /// Menu handler; the item has CheckOnClick, but ToggleClickThrough resets Checked from
         /// _clickThrough, so the tick always matches the real mode.
         /// </summary>
-        private void toggleClickThrough(object sender, EventArgs e)
+        private void clickThroughItem_Click(object sender, EventArgs e)
         {
             ToggleClickThrough();
         }

@@ -49,7 +49,7 @@ namespace dorlenex
         private System.ComponentModel.IContainer components = null;
         private Microsoft.Web.WebView2.WinForms.WebView2 appWebView;
         private ProgressBar startupProgressBar;
-        private Label dorlenexVerisonLabel;
+        private Label dorlenexVersionLabel;
 
         public Main(string webAccessToken, int webServerPort, bool devMode, string customFrontendURL)
         {
@@ -91,7 +91,7 @@ namespace dorlenex
             var version = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
 
-            dorlenexVerisonLabel.Text = "dorlenex " + version;
+            dorlenexVersionLabel.Text = "dorlenex " + version;
 
             progressTimer = new Timer();
             progressTimer.Interval = 50;
@@ -273,7 +273,7 @@ namespace dorlenex
                 {
                     progressTimer.Stop();
                     startupProgressBar.Visible = false;
-                    dorlenexVerisonLabel.Hide();
+                    dorlenexVersionLabel.Hide();
                 }
             }
             catch (ObjectDisposedException)
@@ -710,7 +710,7 @@ namespace dorlenex
         {
             this.appWebView = new Microsoft.Web.WebView2.WinForms.WebView2();
             this.startupProgressBar = new System.Windows.Forms.ProgressBar();
-            this.dorlenexVerisonLabel = new System.Windows.Forms.Label();
+            this.dorlenexVersionLabel = new System.Windows.Forms.Label();
             ((System.ComponentModel.ISupportInitialize)(this.appWebView)).BeginInit();
             this.SuspendLayout();
             // 
@@ -734,16 +734,16 @@ namespace dorlenex
             this.startupProgressBar.Size = new System.Drawing.Size(462, 30);
             this.startupProgressBar.TabIndex = 1;
             // 
-            // dorlenexVerisonLabel
+            // dorlenexVersionLabel
             // 
-            this.dorlenexVerisonLabel.AutoSize = true;
-            this.dorlenexVerisonLabel.BackColor = System.Drawing.Color.Transparent;
-            this.dorlenexVerisonLabel.ForeColor = System.Drawing.SystemColors.ButtonFace;
-            this.dorlenexVerisonLabel.Location = new System.Drawing.Point(12, 43);
-            this.dorlenexVerisonLabel.Name = "dorlenexVerisonLabel";
-            this.dorlenexVerisonLabel.Size = new System.Drawing.Size(45, 13);
-            this.dorlenexVerisonLabel.TabIndex = 2;
-            this.dorlenexVerisonLabel.Text = "dorlenex";
+            this.dorlenexVersionLabel.AutoSize = true;
+            this.dorlenexVersionLabel.BackColor = System.Drawing.Color.Transparent;
+            this.dorlenexVersionLabel.ForeColor = System.Drawing.SystemColors.ButtonFace;
+            this.dorlenexVersionLabel.Location = new System.Drawing.Point(12, 43);
+            this.dorlenexVersionLabel.Name = "dorlenexVersionLabel";
+            this.dorlenexVersionLabel.Size = new System.Drawing.Size(45, 13);
+            this.dorlenexVersionLabel.TabIndex = 2;
+            this.dorlenexVersionLabel.Text = "dorlenex";
             // 
             // Main
             // 
@@ -751,7 +751,7 @@ namespace dorlenex
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.BackColor = System.Drawing.Color.Black;
             this.ClientSize = new System.Drawing.Size(484, 661);
-            this.Controls.Add(this.dorlenexVerisonLabel);
+            this.Controls.Add(this.dorlenexVersionLabel);
             this.Controls.Add(this.startupProgressBar);
             this.Controls.Add(this.appWebView);
             this.MinimumSize = new System.Drawing.Size(500, 700);
@@ -854,8 +854,8 @@ namespace dorlenex
                 Services.LogService.Write("Entered developer mode.");
             }
 
-            Server dorleNexServer = new Server(developerMode);
-            dorleNexServer.Start(securityConfig["WebAccessToken"], securityConfig["WebWidgetToken"], securityConfig["DatabaseToken"]);
+            Server dorlenexServer = new Server(developerMode);
+            dorlenexServer.Start(securityConfig["WebAccessToken"], securityConfig["WebWidgetToken"], securityConfig["DatabaseToken"]);
             Services.LogService.Write("Web server started.");
 
             // Allow selecting the server to load the frontend from
@@ -879,12 +879,12 @@ namespace dorlenex
             // Start the application
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            MainForm = new Main(securityConfig["WebAccessToken"], dorleNexServer.Port, developerMode, customFrontendURL);
+            MainForm = new Main(securityConfig["WebAccessToken"], dorlenexServer.Port, developerMode, customFrontendURL);
             Application.Run(MainForm);
             Services.LogService.Write("Created UI.");
 
             // Pause all Stopwatches
-            dorleNexServer.PauseStopwatchesForShutdown();
+            dorlenexServer.PauseStopwatchesForShutdown();
             Services.LogService.Write("Paused running stopwatches on exit.");
         }
     }

@@ -34,8 +34,8 @@ namespace dorlenex.Services
         string response = await BackendService.RequestAsync("/app/vkStatus", db);
         var doc = JsonSerializer.Deserialize<JsonElement>(response);
         return doc.GetProperty("connected").GetBoolean();
-      } catch (Exception http) {
-        LogService.Write($"VKLiveChat IsConnected error: {http.Message}");
+      } catch (Exception ex) {
+        LogService.Write($"VKLiveChat IsConnected error: {ex.Message}");
         return false;
       }
     }

@@ -31,7 +31,7 @@ namespace dorlenex.Tests
         public void MainWindowShowsTheAppPageWithTheTokenAndKeepsNavigationOnIt()
         {
             var main = App.MainForm;
-            App.WaitFor(() => App.Ui(() => !Control<ProgressBar>(main, "startupProgressBar").Visible && !Control<Label>(main, "dorlenexVerisonLabel").Visible), 20000);
+            App.WaitFor(() => App.Ui(() => !Control<ProgressBar>(main, "startupProgressBar").Visible && !Control<Label>(main, "dorlenexVersionLabel").Visible), 20000);
             var page = View(main, "appWebView").CoreWebView2;
             Assert.Equal($"http://localhost:{App.Port}/", page.Source);
             Assert.Equal("dorlenex", page.DocumentTitle);
