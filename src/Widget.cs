@@ -549,11 +549,9 @@ namespace dorlenex
             {
                 return;
             }
-            // Division is done in decimal because integer division would give 0: slider 75 becomes
+            // Divided by 100.0, not 100, because integer division would give 0: slider 75 becomes
             // 75 / 100 = 0.75 opacity.
-            decimal trackValue = trackBarOpacityControl.Value;
-            decimal trackValueFactor = trackValue / 100;
-            this.Opacity = (double)trackValueFactor;
+            this.Opacity = trackBarOpacityControl.Value / 100.0;
         }
 
         /// <summary>

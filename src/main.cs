@@ -263,7 +263,6 @@ namespace dorlenex
                     int incrementStep;
 
                     if (difference > 20) incrementStep = Math.Max(1, difference / 5);
-                    else if (difference > 5) incrementStep = 1;
                     else incrementStep = 1;
 
                     startupProgressBar.Value = Math.Min(startupProgressBar.Value + incrementStep, progressTargetValue);

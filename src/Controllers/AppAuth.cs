@@ -55,7 +55,7 @@ namespace dorlenex.Controllers
 
                 try
                 {
-                    string respond = await BackendService.RequestAsync("/app", db, null);
+                    await BackendService.RequestAsync("/app", db, null);
                     Server.SendAPIResponse(context, 200,
                         JsonSerializer.Serialize(new{
                             authenticated = true,

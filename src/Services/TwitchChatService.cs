@@ -41,8 +41,8 @@ namespace dorlenex.Services
                         try
                         {
                             var proxyInfo = await TwitchWebSocketService.Instance.EnsureConnectedAsync(db);
-                            proxyInstanceId = proxyInfo.Item1;
-                            proxyListenerId = proxyInfo.Item2;
+                            proxyInstanceId = proxyInfo.id;
+                            proxyListenerId = proxyInfo.login;
                         }
                         catch (Exception proxyEx)
                         {
