@@ -144,8 +144,11 @@ namespace dorlenex.Tests
         {
             string id = ServerTests.Create("timerWidget");
             var widget = Open("openTimerWidget", id, "Timer widget");
-            App.Ui(() => { widget.Bounds = new Rectangle(100, 120, 300, 400); widget.Opacity = 0.8; });
-            var saved = App.Ui(() => widget.Bounds);
+            // Under X11 the form's bounds follow the window manager's answers, which can come late
+            // and in either order, so they are set again until they hold.
+            var saved = new Rectangle(100, 120, 300, 400);
+            App.WaitFor(() => { App.Ui(() => widget.Bounds = saved); Thread.Sleep(300); return App.Ui(() => widget.Bounds) == saved; });
+            App.Ui(() => widget.Opacity = 0.8);
             App.Ui(() => widget.Close());
 
             widget = Open("openTimerWidget", id, "Timer widget");
